@@ -7,7 +7,8 @@ if (args.Length == 0)
     return 1;
 }
 
-Console.WriteLine($"OS: {Arch.Os}, process: {Arch.Process}, arm64 OS: {Arch.IsArm64Os}");
+var os = Arch.Os;
+Console.WriteLine($"OS: {os}, process: {Arch.Process}, arm64 OS: {Arch.IsArm64Os}");
 foreach (var file in args)
 {
     var (status, signer) = SignatureCheck.Check(file);
@@ -18,7 +19,7 @@ foreach (var file in args)
         $"catalog sha256: {SignatureCheck.WindowsSha256(file) ?? "-"}",
     };
     if (file.EndsWith(".inf", StringComparison.OrdinalIgnoreCase))
-        facts.Add($"targets {Arch.Os}: {Arch.InfApplicableFile(file, Arch.Os)}");
+        facts.Add($"targets {os}: {Arch.InfApplicableFile(file, os)}");
     var item = new ConnItem("Driver file", file, status, facts, signer.Length > 0 ? $"signed by {signer}" : "");
 
     Console.WriteLine($"\n{item.Area}: {item.Name}\n  status: {item.Status}");
