@@ -58,6 +58,14 @@ static uint8_t *slurp(int fd, size_t *n)
     return b;
 }
 
+static uint8_t *slurp_path(const char *path, size_t *n)
+{
+    int fd = open(path, O_RDONLY);
+    uint8_t *b = fd < 0 ? NULL : slurp(fd, n);
+    if (fd >= 0) close(fd);
+    return b;
+}
+
 static uint16_t u16(const uint8_t *p) { return p[0] | p[1] << 8; }
 static uint32_t u32(const uint8_t *p) { return u16(p) | (uint32_t)u16(p + 2) << 16; }
 static int by_offset(const void *a, const void *b) { uint32_t x = ((const RANGE *)a)->off, y = ((const RANGE *)b)->off; return (x > y) - (x < y); }
@@ -168,11 +176,8 @@ CATINFO *CryptCATAdminEnumCatalogFromHash(ADMIN *ctx, const uint8_t *hash, uint3
         CATINFO c;
         snprintf(c.path, sizeof c.path, "%s/%s", root, names[i]->d_name);
         free(names[i]);
-        int fd = found ? -1 : open(c.path, O_RDONLY);
-        if (fd < 0) continue;
         size_t n;
-        uint8_t *b = slurp(fd, &n);
-        close(fd);
+        uint8_t *b = found ? NULL : slurp_path(c.path, &n);
         if (b && memmem(b, n, hash, cb)) *(found = malloc(sizeof c)) = c;
         free(b);
     }
@@ -198,17 +203,17 @@ int32_t WinVerifyTrust(void *hwnd, void *action, WINTRUST_DATA *data)
     ssize_t len = conv("UTF-8", "UTF-16LE", wpath, 2 * wlen(wpath), path, sizeof path - 1);
     if (len < 0) return (int32_t)CRYPT_E_FILE_ERROR;
     path[len] = 0;
-    int fd = open(path, O_RDONLY);
     size_t n;
-    uint8_t *b = fd < 0 ? NULL : slurp(fd, &n);
-    if (fd >= 0) close(fd);
+    uint8_t *b = slurp_path(path, &n);
     if (!b) return (int32_t)CRYPT_E_FILE_ERROR;
     uint8_t d256[32], d1[20];
     RANGE cert = { 0, 0 };
     uint32_t result = TRUST_E_NOSIGNATURE;
     if (digest(b, n, EVP_sha256(), d256, &cert) && cert.len && (size_t)cert.off + cert.len <= n) {
-        digest(b, n, EVP_sha1(), d1, &cert);
-        result = memmem(b + cert.off, cert.len, d256, 32) || memmem(b + cert.off, cert.len, d1, 20) ? 0 : TRUST_E_BAD_DIGEST;
+        /* The SHA-1 digest is only computed when the table doesn't hold the SHA-256 one. */
+        int found = memmem(b + cert.off, cert.len, d256, 32) != NULL;
+        if (!found) found = digest(b, n, EVP_sha1(), d1, &cert) && memmem(b + cert.off, cert.len, d1, 20);
+        result = found ? 0 : TRUST_E_BAD_DIGEST;
     }
     free(b);
     return (int32_t)result;
