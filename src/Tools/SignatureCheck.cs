@@ -109,7 +109,7 @@ public static class SignatureCheck
             // verified.
             return WinVerifyTrust(IntPtr.Zero, ref action, ref wd) == 0;
         }
-        finally { Marshal.FreeHGlobal(pFileInfo); }
+        finally { Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pFileInfo); Marshal.FreeHGlobal(pFileInfo); }
     }
 
     private static string SignerOf(string file)
