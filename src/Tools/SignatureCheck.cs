@@ -121,7 +121,7 @@ public static class SignatureCheck
             using var leaf = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
             var simple = leaf.GetNameInfo(X509NameType.SimpleName, false);
             // GetNameInfo can return an empty string, hence the Subject fallback.
-            return string.IsNullOrWhiteSpace(simple) ? leaf.Subject : simple!;
+            return string.IsNullOrWhiteSpace(simple) ? leaf.Subject : simple;
         }
         catch { return ""; }
     }
@@ -166,7 +166,7 @@ public static class SignatureCheck
             else CryptCATAdminCalcHashFromFileHandle(pf.Handle, ref cb, null, 0);
             // Same size probe as in WindowsSha256; 0 or more than 64 bytes aborts the lookup.
             if (cb == 0 || cb > 64) return null;
-            var hash = new byte[(int)cb];
+            var hash = new byte[cb];
             bool c2 = sha256 ? CryptCATAdminCalcHashFromFileHandle2(ctx, pf.Handle, ref cb, hash, 0)
                              : CryptCATAdminCalcHashFromFileHandle(pf.Handle, ref cb, hash, 0);
             if (!c2) return null;
