@@ -78,7 +78,7 @@ public static class Arch
         var want = osArch switch { "arm64" => "ntarm64", "x64" => "ntamd64", "x86" => "ntx86", _ => "" };
         if (want.Length == 0) return Tri.Unknown;
 
-        var ta = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var targets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var inMfg = false;
         foreach (var raw in infText.Split('\n'))
         {
@@ -95,12 +95,12 @@ public static class Arch
             {
                 // Matches "NTamd64" or "NTamd64.10.0..." but not "NTamd64x"; case is ignored.
                 var m = Regex.Match(seg.Trim(), @"^(NT(?:amd64|arm64|arm|x86|ia64))(?:\.|$)", RegexOptions.IgnoreCase);
-                if (m.Success) ta.Add(m.Groups[1].Value.ToLowerInvariant());
+                if (m.Success) targets.Add(m.Groups[1].Value.ToLowerInvariant());
             }
         }
         // An INF with no decorations is undecided, not inapplicable.
-        if (ta.Count == 0) return Tri.Unknown;
-        return ta.Contains(want) ? Tri.Yes : Tri.No;
+        if (targets.Count == 0) return Tri.Unknown;
+        return targets.Contains(want) ? Tri.Yes : Tri.No;
     }
 
     public static Tri InfApplicableFile(string inf, string osArch)

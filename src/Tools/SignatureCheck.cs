@@ -167,9 +167,9 @@ public static class SignatureCheck
             // Same size probe as in WindowsSha256; 0 or more than 64 bytes aborts the lookup.
             if (cb == 0 || cb > 64) return null;
             var hash = new byte[cb];
-            bool c2 = sha256 ? CryptCATAdminCalcHashFromFileHandle2(ctx, pf.Handle, ref cb, hash, 0)
-                             : CryptCATAdminCalcHashFromFileHandle(pf.Handle, ref cb, hash, 0);
-            if (!c2) return null;
+            bool hashed = sha256 ? CryptCATAdminCalcHashFromFileHandle2(ctx, pf.Handle, ref cb, hash, 0)
+                                 : CryptCATAdminCalcHashFromFileHandle(pf.Handle, ref cb, hash, 0);
+            if (!hashed) return null;
             IntPtr prev = IntPtr.Zero;
             // prev starts at zero so the search begins at the first catalog; only that first match
             // is used.
